@@ -13,6 +13,12 @@ namespace editorwpf
         private void app_startup(object sender, StartupEventArgs e)
         {
             MainWindow mainwindow = new MainWindow();
+            // An expired test version has closed its window already, and the program ends.
+            if (mainwindow.testtime_expired())
+            {
+                Shutdown();
+                return;
+            }
             mainwindow.Show();
         }
     }

@@ -31,6 +31,10 @@ namespace editorwpf
             // controller is wired to them. cleanup() releases it again after the controller.
             Engine.init();
             InitializeComponent();
+            // An expired test version has already closed the window and cleaned up in
+            // OnInitialized, so nothing is initialized.
+            if (testtime_expired_)
+                return;
             // TBIMG_COUNT is the last enum member, so the array holds exactly one slot per icon
             // (six).
             toolbar_images_ = new BitmapImage[(int) e_tbimg.TBIMG_COUNT];
@@ -48,6 +52,11 @@ namespace editorwpf
             main_controller_.set_properties_view(propertiesview);
             main_controller_.set_newnode_view(newnodeview);
             main_controller_.initialize();
+        }
+
+        internal bool testtime_expired()
+        {
+            return testtime_expired_;
         }
 
         internal void cleanup()

@@ -960,7 +960,10 @@ namespace editorwpf
         {
             uint node_count = main_controller_.node_count();
             if (node_count == 0)
+            {
+                hittest_node_ = null;
                 return (NodeViewControl.e_hittest_result.NONE);
+            }
 
             Rect rect;
             rect = new Rect();

@@ -105,7 +105,8 @@ namespace editorwpf
                                 "op_channeltrigfunc.png", "op_selblur.png", "op_selvarblur.png", "op_highpass.png", /*RES_NODETYPE_VARBLUR_PHASE2: */ "gen_rgb.png",
                                 "op_brightness.png", /*RES_NODETYPE_BRIGHTNESS_PHASE2: */ "gen_rgb.png", "op_greyinvert.png", /*RES_NODETYPE_GREYINVERT_PHASE2: */ "gen_rgb.png",
                                 /*RES_NODETYPE_OP_DISTORT_PHASE2b: */ "gen_rgb.png", /*RES_NODETYPE_OP_DISTORT_PHASE2c: */ "gen_rgb.png", "gen_rgb.png", "gen_rgb.png",
-                                "gen_rgb.png", "gen_rgb.png" };
+                                "gen_rgb.png", "gen_rgb.png", "gen_rgb.png", "gen_rgb.png", "gen_rgb.png", "gen_rgb.png",
+                                "gen_rgb.png" };
                 uint gen_first = Node.NODETYPE_GEN_FIRST;
                 uint gen_last = Node.NODETYPE_GEN_LAST;
                 uint op_first = Node.NODETYPE_OP_FIRST;

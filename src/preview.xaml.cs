@@ -261,7 +261,7 @@ namespace editorwpf
             }
 
             this.preview_percent_ = new_percent;
-            this.InvalidateVisual();
+            this.main_controller_.redraw_preview();
         }
 
         /// <summary>

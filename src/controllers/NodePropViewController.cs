@@ -1,4 +1,3 @@
-using utils;
 using System;
 using System.Text;
 using System.Globalization;
