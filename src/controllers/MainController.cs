@@ -758,9 +758,9 @@ namespace editorwpf.controllers
 
         private void refresh_node_views()
         {
-            bool graph = project_has_active_graph();
-            Graph active_graph = graph ? project_.active_graph() : null;
-            bool primary = graph && active_graph.has_primary_selection();
+            bool has_graph = project_has_active_graph();
+            Graph active_graph = has_graph ? project_.active_graph() : null;
+            bool primary = has_graph && active_graph.has_primary_selection();
             bool pair = primary && active_graph.has_secondary_selection();
             node_view_.endisable_align_commands(pair);
             node_view_.endisable_connectnodes_command(pair);
@@ -770,7 +770,7 @@ namespace editorwpf.controllers
             node_view_.endisable_deletenodes_command(primary);
             node_view_.endisable_toggledisable_command(primary);
             node_view_.endisable_toggleminimized_command(primary);
-            node_view_.endisable_pastenode_command(copied_node_ != null && graph);
+            node_view_.endisable_pastenode_command(copied_node_ != null && has_graph);
 
             properties_view_.refresh();
             redraw_preview();
