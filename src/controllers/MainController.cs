@@ -450,8 +450,9 @@ namespace editorwpf.controllers
             }
             // Right of every node there is, so that new nodes don't cover each other.
             int x = node_place_offset;
-            for (uint i = 0; i < node_count(); i++)
-                x = Math.Max(x, nodes_[(int)i].display_x() + nodes_[(int)i].display_w() + node_place_offset);
+            sync_nodes();
+            foreach (Node other in nodes_)
+                x = Math.Max(x, other.display_x() + other.display_w() + node_place_offset);
 
             Graph graph = project_.active_graph();
             Node node = graph.create_node(node_type);
