@@ -222,13 +222,12 @@ static void convert_row(uint8_t* out, const ImgBuf* buf, uint32_t y, bool bgr, i
     }
 }
 
-static std::unique_ptr<ImgBuf> from_bytes(const uint8_t* bytes, uint32_t w, uint32_t h, int channels)
+/// Pixels of channels bytes each into RGBA floats; alpha 1 where the bytes have none.
+static void from_bytes(float* px, const uint8_t* bytes, size_t pixels, int channels)
 {
-    std::unique_ptr<ImgBuf> buf(new ImgBuf(w, h));
-    for (size_t i = 0; i < (size_t)w * h; i++)
+    for (size_t i = 0; i < pixels; i++)
         for (int k = 0; k < 4; k++)
-            buf->px[i * 4 + k] = k < channels ? bytes[i * channels + k] / 255.0f : 1.0f;
-    return buf;
+            px[i * 4 + k] = k < channels ? bytes[i * channels + k] / 255.0f : 1.0f;
 }
 
 struct JpegError {
@@ -262,9 +261,7 @@ static ImgBuf* read_jpeg(FILE* f)
     while (cinfo.output_scanline < cinfo.output_height) {
         float* p = &buf->px[(size_t)cinfo.output_scanline * buf->w * 4];
         jpeg_read_scanlines(&cinfo, row, 1);
-        for (uint32_t x = 0; x < buf->w; x++)
-            for (int k = 0; k < 4; k++)
-                p[x * 4 + k] = k < 3 ? row[0][x * 3 + k] / 255.0f : 1.0f;
+        from_bytes(p, row[0], buf->w, 3);
     }
     jpeg_finish_decompress(&cinfo);
     jpeg_destroy_decompress(&cinfo);
@@ -288,8 +285,10 @@ static std::unique_ptr<ImgBuf> read_image(const std::string& path)
         if (png_image_begin_read_from_stdio(&img, f)) {
             img.format = PNG_FORMAT_RGBA;
             std::vector<uint8_t> bytes(PNG_IMAGE_SIZE(img));
-            if (png_image_finish_read(&img, nullptr, bytes.data(), 0, nullptr))
-                buf = from_bytes(bytes.data(), img.width, img.height, 4);
+            if (png_image_finish_read(&img, nullptr, bytes.data(), 0, nullptr)) {
+                buf.reset(new ImgBuf(img.width, img.height));
+                from_bytes(buf->px.data(), bytes.data(), (size_t)img.width * img.height, 4);
+            }
         }
         png_image_free(&img);
     }
@@ -304,6 +303,15 @@ static std::unique_ptr<ImgBuf> read_image(const std::string& path)
 
 struct Project;
 
+/// Sets field and marks dirty, only when the value really changes.
+template <class T> static void set_changed(T& field, const T& val, bool& dirty)
+{
+    if (field != val) {
+        field = val;
+        dirty = true;
+    }
+}
+
 struct Node {
     uint32_t type = NODETYPE_NONE;
     ustr name;
@@ -316,13 +324,7 @@ struct Node {
     std::map<ustr, Node*> inputs;    // input name -> node whose output feeds it
     std::vector<Node*> outputs;      // nodes that output 0 feeds
 
-    template <class T> void set(T& field, const T& val)
-    {
-        if (field != val) {
-            field = val;
-            dirty = true;
-        }
-    }
+    template <class T> void set(T& field, const T& val) { set_changed(field, val, dirty); }
 
     /// Adds the defaults of the current type; values already stored stay.
     void add_default_params()
@@ -477,13 +479,7 @@ struct Project {
     bool preview_showalpha = false, preview_supersampling = false;
     bool dirty = false;
 
-    template <class T> void set(T& field, const T& val)
-    {
-        if (field != val) {
-            field = val;
-            dirty = true;
-        }
-    }
+    template <class T> void set(T& field, const T& val) { set_changed(field, val, dirty); }
 
     bool is_dirty() const
     {
@@ -847,10 +843,7 @@ EXPORT void graph_name(Graph* g, char16_t* out, int size) { copy_out(out, size, 
 
 EXPORT void graph_set_name(Graph* g, const char16_t* name)
 {
-    if (g->name != from_c(name)) {
-        g->name = from_c(name);
-        g->dirty = true;
-    }
+    set_changed(g->name, from_c(name), g->dirty);
 }
 
 EXPORT uint32_t graph_node_count(Graph* g) { return (uint32_t)g->nodes.size(); }
@@ -952,10 +945,7 @@ EXPORT void asset_name(Asset* asset, char16_t* out, int size) { copy_out(out, si
 
 EXPORT void asset_set_name(Asset* asset, const char16_t* name)
 {
-    if (asset->name != from_c(name)) {
-        asset->name = from_c(name);
-        asset->dirty = true;
-    }
+    set_changed(asset->name, from_c(name), asset->dirty);
 }
 
 // ---- exports: node, the caller's until a graph takes it
