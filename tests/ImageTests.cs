@@ -108,7 +108,7 @@ namespace editorwpf.tests
 
             Assert.True(assets.load_embedded(png, true, Path.GetFileNameWithoutExtension(png)));
             Assert.Equal((1u, 0, "stone"), (assets.count(), assets.active_asset_idx(), assets.at(0).name()));
-            Assert.True(assets.load_embedded(Path.Combine(AppContext.BaseDirectory, "data", "orange.jpg"), false, "orange"));
+            Assert.True(assets.load_embedded(Jobs.orange_jpg, false, "orange"));
             Assert.Equal((2u, 0), (assets.count(), assets.active_asset_idx()));
 
             string text = Jobs.temp_path("notes.png");
@@ -125,8 +125,8 @@ namespace editorwpf.tests
         {
             Project project = new Project();
             Assets assets = project.assets();
-            assets.load_embedded(Path.Combine(AppContext.BaseDirectory, "data", "orange.jpg"), false, "a");
-            assets.load_embedded(Path.Combine(AppContext.BaseDirectory, "data", "orange.jpg"), false, "b");
+            assets.load_embedded(Jobs.orange_jpg, false, "a");
+            assets.load_embedded(Jobs.orange_jpg, false, "b");
             Assert.Null(assets.active_asset());
             assets.delete_active();
             Assert.Equal(2u, assets.count());

@@ -10,6 +10,11 @@ namespace editorwpf.tests
     {
         internal const uint RGB = 0, BLUR = 1005;
 
+        /// <summary>
+        /// A 2x2 JPEG image, for an asset.
+        /// </summary>
+        internal static readonly string orange_jpg = Path.Combine(AppContext.BaseDirectory, "data", "orange.jpg");
+
         internal static Graph project_with_graph(out Project project)
         {
             project = new Project();

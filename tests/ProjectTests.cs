@@ -36,11 +36,7 @@ namespace editorwpf.tests
             Assert.False(project.activate_graph(2));
             Assert.Null(project.graph_at(2));
 
-            string png = Jobs.temp_path("a.png");
-            ImageBufferFloat4 imgbuf = new ImageBufferFloat4(1, 1);
-            Engine.engine_saveimage_png(new System.Text.StringBuilder(1024), 1024, png, imgbuf.native_ptr(), 0);
-            imgbuf.delete();
-            Assert.True(project.assets().load_embedded(png, true, "a"));
+            Assert.True(project.assets().load_embedded(Jobs.orange_jpg, true, "a"));
             Assert.True(project.activate_graph(0));
             Assert.Equal(-1, project.assets().active_asset_idx());
 
@@ -102,7 +98,7 @@ namespace editorwpf.tests
             graph.toggle_secondary_selection(rgb);
             project.add_graph_and_activate().set_name("Second");
             Assert.True(project.activate_graph(0));
-            project.assets().load_embedded(Path.Combine(System.AppContext.BaseDirectory, "data", "orange.jpg"), true, "orange");
+            project.assets().load_embedded(Jobs.orange_jpg, true, "orange");
             project.set_preview_showalpha(true);
             project.set_preview_permille(500);
             string path = Jobs.temp_path("project.xml");
