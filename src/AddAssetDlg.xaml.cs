@@ -17,7 +17,7 @@ namespace editorwpf
             InitializeComponent();
 
             // The constructor runs before set_title and set_filepath can be called, so here both
-            // fields are still empty and these branches do nothing.
+            // fields are still empty; the setters apply their values to the window themselves.
             if (title_.Length != 0) Title = title_;
 
             // Filepath
@@ -40,11 +40,14 @@ namespace editorwpf
         internal void set_title(string title)
         {
             this.title_ = title;
+            Title = title_;
         }
 
         internal void set_filepath(string filepath)
         {
             this.filepath_ = filepath;
+            // Setting Text raises textbox_file_TextChanged, which enables OK for a non-empty path.
+            textbox_file.Text = filepath_;
         }
 
         internal string entered_filepath()

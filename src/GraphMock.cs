@@ -92,6 +92,8 @@ namespace editorwpf
         internal void delete_all_nodes()
         {
             nodes_.Clear();  
+            primary_selection_ = null;
+            secondary_selections_.Clear();
             dirty_ = true;
         }
 

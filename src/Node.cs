@@ -258,11 +258,11 @@ namespace editorwpf
         static extern void node_string_value(IntPtr node, IntPtr ctx, StringBuilder ret, int size);
 
         /// <summary>
-        /// The generator range is inclusive: 0..35 gives 36 types, which is NODETYPE_GEN_COUNT.
+        /// The ranges are inclusive: 0..35 gives 36 types and 1000..1091 gives 92, as COUNT says.
         /// These are static fields, not const, so any code can reassign them at runtime.
         /// </summary>
         internal static uint NODETYPE_GEN_FIRST = 0, NODETYPE_GEN_LAST = 35, NODETYPE_GEN_COUNT = 36;
-        internal static uint NODETYPE_OP_FIRST = 1000, NODETYPE_OP_LAST = 1091, NODETYPE_OP_COUNT = 91;
+        internal static uint NODETYPE_OP_FIRST = 1000, NODETYPE_OP_LAST = 1091, NODETYPE_OP_COUNT = 92;
         /// <summary>
         /// These are bitmap resource ids, not node type ids. Keep them apart from the NODETYPE_*
         /// values.

@@ -323,7 +323,7 @@ namespace editorwpf
                 ev = new EnumValueSpec();
                 ev.name = "vertical";
                 ev.description = "";
-                ev.value = 2;
+                ev.value = 1;
                 fp.enum_values.Add(ev);
 
                 ev = new EnumValueSpec();
@@ -486,10 +486,9 @@ namespace editorwpf
         }
 
         /// <summary>
-        /// Fills param_values_ with every non-empty default of the current node type.
-        /// Dictionary.Add throws if a name is already present. Calling this again on a node that
-        /// already has values, for example through set_type, therefore throws for any parameter
-        /// that has a default. The same happens if two groups share a parameter name.
+        /// Fills param_values_ with every non-empty default of the current node type. A name that
+        /// already has a value keeps it, for example when set_type is called again or two groups
+        /// share a parameter name.
         /// </summary>
         private void set_default_params()
         {
@@ -504,7 +503,7 @@ namespace editorwpf
                 {
                     // Parameters whose default is null or empty stay unset, so reading them gives
                     // the FLOAT 0.0 fallback of param_value.
-                    if (fpspec.default_val!=null && fpspec.default_val.Length>0)
+                    if (fpspec.default_val!=null && fpspec.default_val.Length>0 && !param_values_.ContainsKey(fpspec.name))
                     {
                         param_values_.Add(fpspec.name, fpspec.default_val);
                     }
@@ -1612,6 +1611,8 @@ namespace editorwpf
                     // float.Parse and uint.Parse throw on text they cannot parse, and nothing here
                     // catches that.
                     curend = str.IndexOf(',');
+                    // Without a comma, red runs up to ')'.
+                    if (curend < 0) curend = end;
                     curfloatstr = str.Substring(start, (curend-start));
                     out_r = bindfloats ? float.Parse(curfloatstr, CultureInfo.InvariantCulture.NumberFormat) : (uint.Parse(curfloatstr, CultureInfo.InvariantCulture.NumberFormat) / 255.0f);                    
 
@@ -1621,6 +1622,8 @@ namespace editorwpf
                     if (start < end)
                     {
                         curend = str.IndexOf(',',start);
+                        // Without a further comma, green runs up to ')'.
+                        if (curend < 0) curend = end;
                         if (curend >= 0)
                         {
                             curfloatstr = str.Substring(start, (curend - start));

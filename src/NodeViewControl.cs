@@ -426,9 +426,8 @@ namespace editorwpf
 
                 if (output_node.minimized() == false)
                 {
-                    // The curve always ends at output 0 of the source node, whatever output the
-                    // link was made from.
-                    calc_outputconn_rect(ref rect_endpt, output_node, 0);
+                    // The curve ends at the output of the source node that the link was made from.
+                    calc_outputconn_rect(ref rect_endpt, output_node, linked_output_index(output_node, node, input_index));
 
                     if (pt_offset.X != 0 || pt_offset.Y != 0)
                         rect_endpt.Offset(pt_offset.X, pt_offset.Y);
@@ -559,6 +558,25 @@ namespace editorwpf
 
             double v = (double)output_index * LAYOUT_NODE_CONNH;
             rect_out.Offset(0, v);
+        }
+
+        /// <summary>
+        /// The output of source that the link into target's input comes from: the first output of
+        /// the input's type whose links include target, or 0 when none does.
+        /// </summary>
+        private uint linked_output_index(Node source, Node target, uint input_index)
+        {
+            for (uint output_index = 0; output_index < source.output_count(); output_index++)
+            {
+                if (source.output_type(output_index) != target.input_type(input_index))
+                    continue;
+                for (uint conn_index = 0; conn_index < source.input_count_for_output(output_index); conn_index++)
+                {
+                    if (source.input_for_output(output_index, conn_index)?.native_ptr() == target.native_ptr())
+                        return output_index;
+                }
+            }
+            return 0;
         }
 
         /// <summary>
@@ -740,7 +758,7 @@ namespace editorwpf
                             inconn_target_node_ = node;
                             inconn_input_index_ = hittest_outputinputconn_index_;
                             inconn_source_node_ = output_node;
-                            inconn_output_index_ = 0;
+                            inconn_output_index_ = linked_output_index(output_node, node, inconn_input_index_);
                         }
                     }
                     break;
@@ -914,9 +932,7 @@ namespace editorwpf
                                     uint input_index = hittest_outputinputconn_index_;
 
                                     hittest_node_.set_output_for_input(input_index, outconn_source_node_);
-                                    // The output side is recorded at source_index_, not at
-                                    // outconn_output_index_.
-                                    outconn_source_node_.add_input_for_output(source_index_, hittest_node_);
+                                    outconn_source_node_.add_input_for_output(outconn_output_index_, hittest_node_);
                                 }
                             }
                         }
@@ -927,6 +943,7 @@ namespace editorwpf
                             Node target_node = inconn_target_node_;
                             Node source_node = inconn_source_node_;
                             uint target_input_index = inconn_input_index_;
+                            uint source_output_index = inconn_output_index_;
 
                             // The fields are cleared before the unlink so that draw_connections no
                             // longer hides this node's curves on the next render.
@@ -934,9 +951,8 @@ namespace editorwpf
                             inconn_source_node_ = null;
                             inconn_input_index_ = 0;
 
-                            // Removing an existing link always refers to output 0 of the source,
-                            // matching inconn_output_index_ being set to 0 on press.
-                            source_node.remove_input_for_output(0, target_node);
+                            // The link is removed from the source's output found on press.
+                            source_node.remove_input_for_output(source_output_index, target_node);
                             target_node.set_output_for_input(target_input_index, null);
                         }
                         break;
@@ -1018,10 +1034,11 @@ namespace editorwpf
 
             // When click is false and no node contains the point, the loop leaves node set to the
             // last node examined, so the connector and edge tests below run against that node.
+            // A minimized node draws no connectors, so it has none to hit.
             Rect rect_chunk;
             rect_chunk = new Rect();
 
-            uint output_count = node.output_count();
+            uint output_count = node.minimized() ? 0 : node.output_count();
             for (uint output_index = 0; output_index < output_count; output_index++)
             {
                 calc_outputconn_rect(ref rect_chunk, node, output_index);
@@ -1040,7 +1057,7 @@ namespace editorwpf
 
             // Inputs are tested after outputs, so where the two overlap on a very narrow node the
             // output connector wins.
-            uint input_count = node.input_count();
+            uint input_count = node.minimized() ? 0 : node.input_count();
             for (uint input_index = 0; input_index < input_count; input_index++)
             {
                 calc_inputconn_rect(ref rect_chunk, node, input_index);
@@ -1295,14 +1312,16 @@ namespace editorwpf
         }
 
         /// <summary>
-        /// Unlike cancel_capture_mode, this leaves the node where the drag put it and does not
-        /// clear its dragging flag. It sets NONE first, so the lost-capture handler skips the
-        /// commit either way.
+        /// Unlike cancel_capture_mode, this leaves the node where the drag put it; it clears its
+        /// dragging flag. It sets NONE first, so the lost-capture handler skips the commit either
+        /// way.
         /// </summary>
         internal void abort_capture_mode()
         {
             if (capture_mode_ != e_capture_mode.NONE)
             {
+                if (modpossize_source_node_ != null)
+                    modpossize_source_node_.set_is_dragging(false);
                 capture_mode_ = NodeViewControl.e_capture_mode.NONE;
                 capture_mode_cancelled_ = true;
                 this.ReleaseMouseCapture();
@@ -1490,10 +1509,6 @@ namespace editorwpf
 
         private Node hittest_node_;
         private uint hittest_outputinputconn_index_;
-        /// <summary>
-        /// Only read by the link-commit code, which uses it as the output index.
-        /// </summary>
-        private uint source_index_;
 
         // move/size capture mode 
         private Node modpossize_source_node_;

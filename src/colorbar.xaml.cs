@@ -24,8 +24,8 @@ namespace editorwpf
 
         private WriteableBitmap bmp_;   // Colorbar pixel data
         /// <summary>
-        /// Equals 1 / RenderSize.Width, set in render_colorbar_bmp. It stays 0 until the first
-        /// render, so a click before that sets pos to 0.
+        /// Equals 1 / RenderSize.Width, set in render_colorbar_bmp at each rebuild. It stays 0
+        /// until the first render, so a click before that sets pos to 0.
         /// </summary>
         private float dx_;              // Step for anti-aliased slider positioning inside colorbar pixels (0..1)
 
@@ -67,16 +67,15 @@ namespace editorwpf
         {
             set
             {
-                // Changing the colour does not refresh bmp_, which is built once in OnRender; the
-                // gradient keeps its old colours.
-                min_color_ = value; if (redraw_enabled_) InvalidateVisual();
+                // Dropping bmp_ makes OnRender build it again with the new colour.
+                min_color_ = value; bmp_ = null; if (redraw_enabled_) InvalidateVisual();
             }
         }
         public Color32f MaxColor
         {
             set
             {
-                max_color_ = value; if (redraw_enabled_) InvalidateVisual();
+                max_color_ = value; bmp_ = null; if (redraw_enabled_) InvalidateVisual();
             }
         }
         public float Pos
@@ -95,6 +94,7 @@ namespace editorwpf
         {
             min_color_ = min_color;
             max_color_ = max_color;
+            bmp_ = null;
 
             if (redraw_enabled_) InvalidateVisual();
         }
@@ -132,8 +132,10 @@ namespace editorwpf
                 pen_handle_black_ = new Pen(new SolidColorBrush(Colors.Black), 1d);
             }
 
-            // The bitmap is built once at the first render's size and is never rebuilt, so later
-            // resizes stretch it through DrawImage.
+            // The bitmap is built at the current size, and again after a colour or width change,
+            // so that dx_ follows the width.
+            if (bmp_ != null && bmp_.PixelWidth != (int)(RenderSize.Width + 0.5))
+                bmp_ = null;
             if (bmp_ == null)
             {
                 create_color_bmp();

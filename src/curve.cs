@@ -154,7 +154,7 @@ namespace editorwpf
         private static extern void curve_clear(IntPtr curve);
 
         [DllImport("engine.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void curve_item_at(IntPtr curve, uint index, ref uint type, ref float[] point_vals, int size);
+        private static extern void curve_item_at(IntPtr curve, uint index, ref uint type, [In, Out] float[] point_vals, int size);
 
         internal IntPtr native_ptr()
         {
@@ -200,7 +200,7 @@ namespace editorwpf
             // Point i is read from points[2i] and points[2i + 1]. The size argument is the point
             // count (5), not the float count (10).
             float[] points = new float[MAX_CONTROL_POINT_COUNT * 2];
-            curve_item_at(curve_, index, ref type, ref points, MAX_CONTROL_POINT_COUNT);
+            curve_item_at(curve_, index, ref type, points, MAX_CONTROL_POINT_COUNT);
 
             Item item = new Item();
             for (uint i = 0; i < MAX_CONTROL_POINT_COUNT; ++i)  {

@@ -284,6 +284,8 @@ namespace editorwpf {
         /// テキストボックスに値を反映させる
         /// </summary>
         void update_textbox_control() {
+            // The text written here is the current value, so it is valid again.
+            textbox_text_invalid_ = false;
             textbox.Foreground = textbox_text_invalid_ ? brush_invalid_ : brush_valid_;
             // Writing Text raises TextChanged, so the handler is muted while the text is written.
             ignore_edit_change_event_ = true;

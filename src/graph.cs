@@ -88,7 +88,7 @@ namespace editorwpf
         private static extern UInt32 graph_get_node_count_of_type(System.IntPtr graph, UInt32 node_type);
 
         [DllImport("engine.dll", CallingConvention = CallingConvention.Cdecl)]
-        private static extern void graph_get_nodes_of_type(System.IntPtr graph, [In, Out] ref IntPtr[] nodes_out, UInt32 size, UInt32 node_type);
+        private static extern void graph_get_nodes_of_type(System.IntPtr graph, [In, Out] IntPtr[] nodes_out, UInt32 size, UInt32 node_type);
 
         internal IntPtr native_ptr() { return graph_; }
         /// <summary>
@@ -341,9 +341,9 @@ namespace editorwpf
             if (node_count == 0) return null;
 
             IntPtr[] nodes = new IntPtr[node_count];
-            // The array is passed by ref with In/Out so the engine can fill the slots, and it is
-            // read back up to node_count entries.
-            graph_get_nodes_of_type(graph_, ref nodes, node_count, node_type);
+            // The array is passed In/Out so the engine can fill the slots, and it is read back up
+            // to node_count entries.
+            graph_get_nodes_of_type(graph_, nodes, node_count, node_type);
 
             System.Collections.Generic.List<Node> ret = new System.Collections.Generic.List<Node>();
 

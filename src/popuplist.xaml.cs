@@ -84,8 +84,9 @@ namespace editorwpf
             sel_index_ = (int)sel_index;
             start_index_ = start_index;
             uint n = (uint)list_.Count;
-            // An empty list leaves the popup closed and still counts as success.
+            // An empty list closes the popup and still counts as success.
             if (n == 0) {
+                IsOpen = false;
                 return true; // all well, simply hide
             }
 

@@ -161,7 +161,7 @@ namespace editorwpf
         /// how many slots it may fill, so both must come from the same count.
         /// </summary>
         [DllImport(ENGINELIB_NAME, CallingConvention = CallingConvention.Cdecl)]
-        static extern void project_active_graph_nodes(IntPtr project, [In, Out] ref IntPtr[] nodes_out, uint size, uint node_type);
+        static extern void project_active_graph_nodes(IntPtr project, [In, Out] IntPtr[] nodes_out, uint size, uint node_type);
 
         [DllImport(ENGINELIB_NAME, CallingConvention = CallingConvention.Cdecl)]
         static extern void project_anim_start(IntPtr project, uint start_frame, uint end_frame);
@@ -634,7 +634,7 @@ namespace editorwpf
                 return new List<Node>();
             }
             IntPtr[] nodes = new IntPtr[count];
-            project_active_graph_nodes(project_, ref nodes, (uint)count, node_type);
+            project_active_graph_nodes(project_, nodes, (uint)count, node_type);
 
             List<Node> res = new List<Node>();
             // The cast to long avoids comparing a signed int with the unsigned count.

@@ -485,6 +485,7 @@ namespace editorwpf
                             }
                             break;
                         default:
+                            expander_grid.RowDefinitions.Add(row_definition);
                             break;
                     }
                 }
@@ -492,6 +493,9 @@ namespace editorwpf
                 StackPanel stackpanel = (StackPanel)Content;
                 stackpanel.Children.Add(expander);
             }
+            // Without property groups, the first expander still shows the name row.
+            if (((StackPanel)Content).Children.Count == 0)
+                ((StackPanel)Content).Children.Add(expander);
             ignore_all_change_events_ = false;
         }
 

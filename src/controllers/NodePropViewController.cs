@@ -139,6 +139,7 @@ namespace editorwpf.controllers
 
                 float f = 0.0f;
                 string s = "";
+                dummy_render_ctx_.set_project(main_controller_.project());
                 Node.e_paramvalue_ret r = node.param_value(dummy_render_ctx_, ref s, ref f, group_index, prop_index);
                 if (r == Node.e_paramvalue_ret.FLOAT)
                 {
@@ -168,6 +169,7 @@ namespace editorwpf.controllers
                     case Node.e_param_type.UINT:
                         {
                             uint value = 0;
+                            dummy_render_ctx_.set_project(main_controller_.project());
                             if (!node.param_value_as_uint(dummy_render_ctx_, ref value, group_index, prop_index))
                                 return false;
                             out_ = value;
@@ -182,16 +184,19 @@ namespace editorwpf.controllers
                                 float maxvalue = node.formal_param_float_maxval(group_index, prop_index);
                                 float valuerange = maxvalue - minvalue;
                                 float value = 0.0f;
+                                dummy_render_ctx_.set_project(main_controller_.project());
                                 if (!node.param_value_as_float(dummy_render_ctx_, ref value, group_index, prop_index))
                                     return false;
                                 // Normalises into 0..1: with min 0 and max 10, a value of 2.5
                                 // becomes 0.25 and then 64 after scaling and rounding.
                                 value = (value - minvalue) / valuerange;
+                                // A value below the minimum gives 0, as a negative float cast to
+                                // uint is unspecified.
+                                value = (value < 0.0f) ? 0.0f : value;
                                 // Adding 0.5 before the cast rounds to nearest instead of
                                 // truncating.
                                 uint value_u = (uint)((value * 255.0f) + 0.5f);
-                                // Clamps only the top end; the cast to uint has already dealt with
-                                // values below the minimum.
+                                // Clamps the top end.
                                 value_u = (value_u > 255) ? 255 : value_u;
                                 out_ = value_u;                              
                                 return true;
