@@ -636,14 +636,14 @@ namespace editorwpf
             if (capture_mode_ != e_capture_mode.NONE)
                 return;
 
-            Point pt2 = e.GetPosition(this);
+            Point pt = e.GetPosition(this);
 
             // These are the press position and grab offset. handle_capture_drawing computes every
             // later position relative to them.
-            pt_clicked_.X = pt2.X; pt_clicked_.Y = pt2.Y;
+            pt_clicked_.X = pt.X; pt_clicked_.Y = pt.Y;
 
             bool shift = (Keyboard.Modifiers == ModifierKeys.Shift);
-            e_hittest_result result = hittest_nodes_and_invoke_controller(true, pt2, shift);
+            e_hittest_result result = hittest_nodes_and_invoke_controller(true, pt, shift);
 
             if (result == NodeViewControl.e_hittest_result.NODE_INNER)
             {
@@ -658,18 +658,18 @@ namespace editorwpf
             if (node == null)
                 return;
 
-            Point pt1;
-            pt1 = new Point();
-            pt1.X = node.display_x();
-            pt1.Y = node.display_y();
-            rect_node_orig_.Location = pt1;
+            Point pt_node;
+            pt_node = new Point();
+            pt_node.X = node.display_x();
+            pt_node.Y = node.display_y();
+            rect_node_orig_.Location = pt_node;
             rect_node_orig_.Width = node.display_w();
             // The pre-drag geometry is saved for cancel_capture_mode and as the baseline for
             // resizing. Minimized nodes record the fixed minimized height instead of display_h.
             rect_node_orig_.Height = ( (node.minimized() == false) ? node.display_h() : LAYOUT_NODE_MINIMIZED_HEIGHT );
 
-            pt_delta_clicked_.X = pt_clicked_.X - pt1.X;
-            pt_delta_clicked_.Y = pt_clicked_.Y - pt1.Y;
+            pt_delta_clicked_.X = pt_clicked_.X - pt_node.X;
+            pt_delta_clicked_.Y = pt_clicked_.Y - pt_node.Y;
 
             switch (result)
             {
@@ -845,11 +845,11 @@ namespace editorwpf
                     hittest_result = hittest_nodes_and_invoke_controller(false, pt, false);
                     if (hittest_result == NodeViewControl.e_hittest_result.INPUT_CONNECTOR)
                     {
-                        Node.e_connection_type cxn1 = (Node.e_connection_type)outconn_source_node_.output_type(outconn_output_index_);
-                        Node.e_connection_type cxn2 = (Node.e_connection_type)hittest_node_.input_type(hittest_outputinputconn_index_);
+                        Node.e_connection_type output_conn_type = (Node.e_connection_type)outconn_source_node_.output_type(outconn_output_index_);
+                        Node.e_connection_type input_conn_type = (Node.e_connection_type)hittest_node_.input_type(hittest_outputinputconn_index_);
                         if (outconn_source_node_ != hittest_node_ &&
                             hittest_node_.outputnode_for_input_at(hittest_outputinputconn_index_) == null &&
-                            cxn1 == cxn2)
+                            output_conn_type == input_conn_type)
                             new_cursor = Cursors.Cross;
 
                         this.Cursor = new_cursor;
@@ -920,14 +920,14 @@ namespace editorwpf
                             hittest_result = hittest_nodes_and_invoke_controller(false, pt, false);
                             if (hittest_result == NodeViewControl.e_hittest_result.INPUT_CONNECTOR)
                             {
-                                Node.e_connection_type cxn1 = (Node.e_connection_type)outconn_source_node_.output_type(outconn_output_index_);
-                                Node.e_connection_type cxn2 = (Node.e_connection_type)hittest_node_.input_type(hittest_outputinputconn_index_);
+                                Node.e_connection_type output_conn_type = (Node.e_connection_type)outconn_source_node_.output_type(outconn_output_index_);
+                                Node.e_connection_type input_conn_type = (Node.e_connection_type)hittest_node_.input_type(hittest_outputinputconn_index_);
                                 // The same rule the cursor feedback uses in OnMouseMove: the link
                                 // must go to another node, the input must be free, and the
                                 // connection types must match exactly.
                                 if (outconn_source_node_ != hittest_node_ &&
                                     hittest_node_.outputnode_for_input_at(hittest_outputinputconn_index_) == null &&
-                                    cxn1 == cxn2)
+                                    output_conn_type == input_conn_type)
                                 {
                                     uint input_index = hittest_outputinputconn_index_;
 

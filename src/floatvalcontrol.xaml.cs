@@ -28,8 +28,7 @@ namespace editorwpf {
 
             // The text colour is light grey while the text parses and red while it does not.
             var c = new System.Windows.Media.Color();
-            byte _ = 0xdd;
-            c.R = c.G = c.B = _;
+            c.R = c.G = c.B = 0xdd;
             c.A = 255;
             brush_valid_ = new System.Windows.Media.SolidColorBrush(c);
             c.R = 255;

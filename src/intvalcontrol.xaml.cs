@@ -24,8 +24,7 @@ namespace editorwpf {
             InitializeComponent();
 
             var c = new System.Windows.Media.Color();
-            byte _ = 0xdd;
-            c.R = c.G = c.B = _;
+            c.R = c.G = c.B = 0xdd;
             c.A = 255;
             brush_valid_ = new System.Windows.Media.SolidColorBrush(c);
             c.R = 255;

@@ -111,26 +111,26 @@ namespace editorwpf
                 uint gen_last = Node.NODETYPE_GEN_LAST;
                 uint op_first = Node.NODETYPE_OP_FIRST;
                 uint op_last = Node.NODETYPE_OP_LAST;
-                string text1 = @"pack://application:,,,/nodetypeimgs/"; // shared PRE stirng
+                string pack_uri_prefix = @"pack://application:,,,/nodetypeimgs/"; // shared PRE string
                 StringBuilder sb = new StringBuilder();
-                resid2imgname_map_ = new List<KeyValuePair<uint, BitmapImage>>();
+                resid2img_map_ = new List<KeyValuePair<uint, BitmapImage>>();
 
                 // Resource ids are taken to share the node type numbering, so the type range
                 // bounds are reused as the id range.
                 for (uint resid=gen_first; resid<=gen_last; resid++)
                 {
                     sb.Clear();
-                    sb.Append(text1);
+                    sb.Append(pack_uri_prefix);
                     sb.Append(img_names_gen[resid - gen_first]);
-                    resid2imgname_map_.Add(new KeyValuePair<uint, BitmapImage>(resid, new BitmapImage(new Uri(sb.ToString()))));
+                    resid2img_map_.Add(new KeyValuePair<uint, BitmapImage>(resid, new BitmapImage(new Uri(sb.ToString()))));
                 }
 
                 for (uint resid=op_first; resid<=op_last; resid++)
                 {
                     sb.Clear();
-                    sb.Append(text1);
+                    sb.Append(pack_uri_prefix);
                     sb.Append(img_names_op[resid - op_first]);
-                    resid2imgname_map_.Add(new KeyValuePair<uint, BitmapImage>(resid, new BitmapImage(new Uri(sb.ToString()))));
+                    resid2img_map_.Add(new KeyValuePair<uint, BitmapImage>(resid, new BitmapImage(new Uri(sb.ToString()))));
                 }
             }
         }
@@ -140,8 +140,8 @@ namespace editorwpf
         internal void set_main_controller(controllers.MainController main_controller) {
             main_controller_ = main_controller;
         }
-        internal void set_category_treeview_controller(controllers.CategoryTreeViewController categrory_treeview_controller) {
-            category_treeview_controller_ = categrory_treeview_controller;
+        internal void set_category_treeview_controller(controllers.CategoryTreeViewController category_treeview_controller) {
+            category_treeview_controller_ = category_treeview_controller;
         }
 
         /// <summary>
@@ -277,10 +277,9 @@ namespace editorwpf
             listview.Items.Clear();
         }
         /// <summary>
-        /// param is the node type and is kept in Tag for the consumer of a selected item; icon_idx
-        /// is a resource id, not a list index.
+        /// param is the node type and is kept in Tag for the consumer of a selected item.
         /// </summary>
-        private void add_list_item(string text, uint icon_idx, uint param) {
+        private void add_list_item(string text, uint icon_resid, uint param) {
             Label label = new Label();
 
             label.Content = text;
@@ -291,7 +290,7 @@ namespace editorwpf
             sp.Orientation = Orientation.Vertical;
 
             // add icon if any
-            BitmapImage bitmap = resid2img(icon_idx);
+            BitmapImage bitmap = resid2img(icon_resid);
             // Ids not in the icon table get a text-only item.
             if (bitmap != null)
             {
@@ -320,12 +319,12 @@ namespace editorwpf
         /// Linear search; returns null when the id has no icon.
         /// </summary>
         private BitmapImage resid2img(uint resid) {
-            int cnt = resid2imgname_map_.Count;
+            int cnt = resid2img_map_.Count;
             for (int i=0; i<cnt; i++)
             {
-                KeyValuePair<uint, BitmapImage> pair = resid2imgname_map_[i];
+                KeyValuePair<uint, BitmapImage> pair = resid2img_map_[i];
                 if (pair.Key == resid)
-                    return resid2imgname_map_[i].Value;
+                    return resid2img_map_[i].Value;
             }
             return null;
         }
@@ -342,7 +341,7 @@ namespace editorwpf
         private Brush light_brush_;
 
         // images
-        private List<System.Collections.Generic.KeyValuePair<uint, BitmapImage> > resid2imgname_map_;
+        private List<System.Collections.Generic.KeyValuePair<uint, BitmapImage> > resid2img_map_;
 
     }
 }

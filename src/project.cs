@@ -611,8 +611,8 @@ namespace editorwpf
         internal bool active_graph_has_nodes(uint node_type)
         {
             check_ptr();
-            int a = project_active_graph_has_nodes(project_, node_type);
-            return (a == 0) ? false : true;
+            int val = project_active_graph_has_nodes(project_, node_type);
+            return (val == 0) ? false : true;
         }
 
         // count the number of nodes in graph, that are of requested type

@@ -34,7 +34,7 @@ namespace editorwpf
             textbox_name_.LostFocus += textbox_name__LostFocus;
             // One adapter per control kind is shared by all pooled controls of that kind; the
             // per-control index passed as user data tells them apart.
-            floatval_observer_adapter_ = new FloatValObserverAdapater(this);
+            floatval_observer_adapter_ = new FloatValObserverAdapter(this);
             intval_observer_adapter_ = new IntValObserverAdapter(this);
         }
 
@@ -635,8 +635,8 @@ namespace editorwpf
 
         private void hide_all()
         {
-            int n0 = expanders_.Count;
-            for (int i = 0; i < n0; ++i) {
+            int expanders_count = expanders_.Count;
+            for (int i = 0; i < expanders_count; ++i) {
                 Expander expander = expanders_[i];
                 Grid grid = (Grid)expander.Content;
                 // Row definitions are cleared too, since build_ui adds fresh ones per property.
@@ -665,11 +665,11 @@ namespace editorwpf
         //--------
         // observer adapters
 
-        private class FloatValObserverAdapater : FloatValControl.IValChangeObserver
+        private class FloatValObserverAdapter : FloatValControl.IValChangeObserver
         {
             private PropertiesView target_;
 
-            internal FloatValObserverAdapater(PropertiesView target)
+            internal FloatValObserverAdapter(PropertiesView target)
             {
                 target_ = target;
             }
@@ -763,7 +763,7 @@ namespace editorwpf
         private IntValControl intval_control_focussed_;
         bool ignore_all_change_events_ = false;
         private System.Windows.Media.Brush brush_foreground_;
-        private FloatValObserverAdapater floatval_observer_adapter_;
+        private FloatValObserverAdapter floatval_observer_adapter_;
         private IntValObserverAdapter intval_observer_adapter_;
 
     }

@@ -3,7 +3,7 @@ using System.Windows.Input;
 
 namespace editorwpf.controllers
 {
-    class CategoryTreeViewController : ITreeViewContoller
+    class CategoryTreeViewController : ITreeViewController
     {
         /// <summary>
         /// Sentinel tag on the three heading items; it also has the operator bit set, so it must be

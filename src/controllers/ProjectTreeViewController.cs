@@ -8,7 +8,7 @@ namespace editorwpf.controllers
     /// Item data packs the item kind into the top two bits and the graph or asset index into the
     /// low 30 bits, so indices must stay below 0x40000000.
     /// </summary>
-    class ProjectTreeViewController : ITreeViewContoller
+    class ProjectTreeViewController : ITreeViewController
     {   
         const uint itemtype_mask = 0xC0000000;
         const uint itemtype_graph = 0x00000000;

@@ -64,11 +64,11 @@ static ustr format_float(float v)
 /// Invariant form, whatever the locale; text that is no number gives 0.
 static float parse_float(const ustr& s)
 {
-    std::string a(s.begin(), s.end());
-    size_t start = a.find_first_not_of(' ');
+    std::string narrow(s.begin(), s.end());
+    size_t start = narrow.find_first_not_of(' ');
     float v = 0.0f;
     if (start != std::string::npos)
-        std::from_chars(a.data() + start, a.data() + a.size(), v);
+        std::from_chars(narrow.data() + start, narrow.data() + narrow.size(), v);
     return v;
 }
 

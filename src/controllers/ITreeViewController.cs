@@ -5,7 +5,7 @@ namespace editorwpf.controllers
     /// <summary>
     /// Connects a WPF TreeView to its data; the view is given through set_view.
     /// </summary>
-    interface ITreeViewContoller
+    interface ITreeViewController
     {
         void set_view(TreeView view);
         /// <summary>
