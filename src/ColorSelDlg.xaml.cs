@@ -85,13 +85,13 @@ namespace editorwpf {
         /// </summary>
         void edit_KeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
             if (e.Key == Key.Return) {
-                // The sender is mapped to a channel index 0, 1 or 2. Any box other than edit_r or
-                // edit_g counts as blue.
-                commit_editinput( (e_channel)(sender == edit_r ? 0 : sender == edit_g ? 1 : 2) );
+                // The sender is mapped to a channel. Any box other than edit_r or edit_g counts as
+                // blue.
+                commit_editinput( sender == edit_r ? e_channel.CHANNEL_R : sender == edit_g ? e_channel.CHANNEL_G : e_channel.CHANNEL_B );
                 e.Handled = true;
             }
             else if (e.Key == Key.Escape) {
-                cancel_editinput( (e_channel)(sender == edit_r ? 0 : sender == edit_g ? 1 : 2) );
+                cancel_editinput( sender == edit_r ? e_channel.CHANNEL_R : sender == edit_g ? e_channel.CHANNEL_G : e_channel.CHANNEL_B );
                 e.Handled = true;
             }
         }

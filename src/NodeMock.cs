@@ -660,15 +660,14 @@ namespace editorwpf
             return (uint)spec.input_specs.Count;
         }
         /// <summary>
-        /// An unknown type returns 0, which is e_connection_type.NONE, the same as the other
-        /// failure paths.
+        /// An unknown type returns e_connection_type.NONE, the same as the other failure paths.
         /// </summary>
         internal e_connection_type input_type(uint input_index)
         {
             NodeTypeSpec spec = find_node_type_spec();
             if (spec == null)
             {
-                return 0;
+                return e_connection_type.NONE;
             }
             if (spec.input_specs == null)
             {

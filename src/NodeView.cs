@@ -162,14 +162,14 @@ namespace editorwpf
 				// sel_index() returning -1 or -2 marks a page step rather than a row: -1 advances
 				// one page and -2 goes back one page, reopening the popup at the new start index
 				// instead of adding a node.
-				if( popupsel == -1 || popupsel == -2 )
+				if( popupsel == PopupList.NEXT_IDX || popupsel == PopupList.PREV_IDX )
 				{
 					int entries_per_page = (int)this.popup_list_.entries_per_page();
 					// Start indices are uint, so the backward step adds the two's complement of
 					// entries_per_page under unchecked arithmetic; with start 20 and 10 per page
 					// this gives 10. Stepping back from a start below one page wraps to a very
 					// large index, and what show() does then is up to PopupList.
-					this.show_addnode_popup( this.popup_list_.start_index() + ( popupsel == -1 ? (uint)( entries_per_page ) : unchecked( (uint)(-entries_per_page ) ) ) );
+					this.show_addnode_popup( this.popup_list_.start_index() + ( popupsel == PopupList.NEXT_IDX ? (uint)( entries_per_page ) : unchecked( (uint)(-entries_per_page ) ) ) );
 				}
 				else
 				{
@@ -291,57 +291,57 @@ namespace editorwpf
 		/// </summary>
 		internal void endisable_align_commands( bool enable )
 		{
-			( (Button)button_align_nodes_left ).IsEnabled = enable;
-			( (Button)button_align_nodes_right ).IsEnabled = enable;
-			( (Button)button_align_nodes_top ).IsEnabled = enable;
-			( (Button)button_align_nodes_bottom ).IsEnabled = enable;
+			button_align_nodes_left.IsEnabled = enable;
+			button_align_nodes_right.IsEnabled = enable;
+			button_align_nodes_top.IsEnabled = enable;
+			button_align_nodes_bottom.IsEnabled = enable;
 
-			( (Image)( (Button)button_align_nodes_left ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_LEFT] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_LEFT_DISABLED];
-			( (Image)( (Button)button_align_nodes_right ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_RIGHT] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_RIGHT_DISABLED];
-			( (Image)( (Button)button_align_nodes_top ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_TOP] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_TOP_DISABLED];
-			( (Image)( (Button)button_align_nodes_bottom ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_BOTTOM] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_BOTTOM_DISABLED];
+			( (Image)button_align_nodes_left.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_LEFT] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_LEFT_DISABLED];
+			( (Image)button_align_nodes_right.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_RIGHT] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_RIGHT_DISABLED];
+			( (Image)button_align_nodes_top.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_TOP] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_TOP_DISABLED];
+			( (Image)button_align_nodes_bottom.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_BOTTOM] : toolbar_images_[(int)e_tbimg.TBIMG_ALIGN_BOTTOM_DISABLED];
 		}
 
 		internal void endisable_connectnodes_command( bool enable )
 		{
-			( (Button)button_connect_nodes ).IsEnabled = enable;
+			button_connect_nodes.IsEnabled = enable;
 
-			( (Image)( (Button)button_connect_nodes ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_CONNECT_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_CONNECT_NODES_DISABLED];
+			( (Image)button_connect_nodes.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_CONNECT_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_CONNECT_NODES_DISABLED];
 		}
 
 		internal void endisable_unconnectnodes_command( bool enable )
 		{
-			( (Button)button_unconnect_nodes ).IsEnabled = enable;
+			button_unconnect_nodes.IsEnabled = enable;
 
-			( (Image)( (Button)button_unconnect_nodes ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_UNCONNECT_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_UNCONNECT_NODES_DISABLED];
+			( (Image)button_unconnect_nodes.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_UNCONNECT_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_UNCONNECT_NODES_DISABLED];
 		}
 
 		internal void endisable_duplicatenode_command( bool enable )
 		{
-			( (Button)button_duplicate_node ).IsEnabled = enable;
+			button_duplicate_node.IsEnabled = enable;
 
-			( (Image)( (Button)button_duplicate_node ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_DUPLICATE_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_DUPLICATE_NODES_DISABLED];
+			( (Image)button_duplicate_node.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_DUPLICATE_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_DUPLICATE_NODES_DISABLED];
 		}
 
 		internal void endisable_copynode_command( bool enable )
 		{
-			( (Button)button_copy_node ).IsEnabled = enable;
+			button_copy_node.IsEnabled = enable;
 
-			( (Image)( (Button)button_copy_node ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_COPY_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_COPY_NODES_DISABLED];
+			( (Image)button_copy_node.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_COPY_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_COPY_NODES_DISABLED];
 		}
 
 		internal void endisable_pastenode_command( bool enable )
 		{
-			( (Button)button_paste_node ).IsEnabled = enable;
+			button_paste_node.IsEnabled = enable;
 
-			( (Image)( (Button)button_paste_node ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_PASTE_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_PASTE_NODES_DISABLED];
+			( (Image)button_paste_node.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_PASTE_NODES] : toolbar_images_[(int)e_tbimg.TBIMG_PASTE_NODES_DISABLED];
 		}
 
 		internal void endisable_deletenodes_command( bool enable )
 		{
-			( (Button)button_delete_nodes ).IsEnabled = enable;
+			button_delete_nodes.IsEnabled = enable;
 
-			( (Image)( (Button)button_delete_nodes ).Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_DELETE] : toolbar_images_[(int)e_tbimg.TBIMG_DELETE_DISABLED];
+			( (Image)button_delete_nodes.Content ).Source = enable ? toolbar_images_[(int)e_tbimg.TBIMG_DELETE] : toolbar_images_[(int)e_tbimg.TBIMG_DELETE_DISABLED];
 		}
 
 		/// <summary>
@@ -349,12 +349,12 @@ namespace editorwpf
 		/// </summary>
 		internal void endisable_toggledisable_command( bool enable )
 		{
-			( (Button)button_toggle_disable ).IsEnabled = enable;
+			button_toggle_disable.IsEnabled = enable;
 		}
 
 		internal void endisable_toggleminimized_command( bool enable )
 		{
-			( (Button)button_toggle_minimized ).IsEnabled = enable;
+			button_toggle_minimized.IsEnabled = enable;
 		}
 
 		private void align_nodes_clicked( object sender, RoutedEventArgs e )

@@ -556,7 +556,7 @@ namespace editorwpf
             rect_out.Width = 8;
             rect_out.Height = 8;
 
-            double v = (double)output_index * LAYOUT_NODE_CONNH;
+            double v = output_index * LAYOUT_NODE_CONNH;
             rect_out.Offset(0, v);
         }
 
@@ -599,7 +599,7 @@ namespace editorwpf
             rect_out.Width = 8;
             rect_out.Height = 8;
 
-            double v = (double)input_index * LAYOUT_NODE_CONNH;
+            double v = input_index * LAYOUT_NODE_CONNH;
             rect_out.Offset(0, v);
         }
 
@@ -1105,8 +1105,7 @@ namespace editorwpf
                     return (NodeViewControl.e_hittest_result.CORNER_UPPERLEFT);
                 }
 
-                Point pt_start2 = rect.Location;
-                pt_start = pt_start2;
+                pt_start = rect.Location;
                 pt_start.Y += (rect.Height - 4);
                 rect_chunk.Location = pt_start;
 
@@ -1121,13 +1120,11 @@ namespace editorwpf
                 return (NodeViewControl.e_hittest_result.EDGE_LEFT);
             }
 
-            Point pt_start3 = rect.Location;
-            pt_start = pt_start3;
+            pt_start = rect.Location;
             pt_start.X += (rect.Width - 4);
-            Point pt_start4 = rect.Location;
             // The Y coordinate is reset to the node top, so this strip covers the right 4 pixels
             // over the full height.
-            pt_start.Y = pt_start4.Y;
+            pt_start.Y = rect.Location.Y;
 
             rect_chunk.Location = pt_start;
             rect_chunk.Width = 4;
@@ -1141,10 +1138,8 @@ namespace editorwpf
                     return (NodeViewControl.e_hittest_result.CORNER_UPPERRIGHT);
                 }
 
-                Point pt_start5 = rect_chunk.Location;
-                pt_start = pt_start5;
-                Point pt_start6 = rect.Location;
-                pt_start.Y = pt_start6.Y + rect.Height - 4;
+                pt_start = rect_chunk.Location;
+                pt_start.Y = rect.Location.Y + rect.Height - 4;
                 rect_chunk.Location = pt_start;
 
                 if (rect_chunk.Contains(pt) == true)
@@ -1166,10 +1161,8 @@ namespace editorwpf
                 return (NodeViewControl.e_hittest_result.EDGE_TOP);
             }
 
-            Point pt_start7 = rect.Location;
-            pt_start = pt_start7;
-            Point pt_start8 = rect.Location;
-            pt_start.Y = pt_start8.Y + rect.Height - 4;
+            pt_start = rect.Location;
+            pt_start.Y = rect.Location.Y + rect.Height - 4;
             rect_chunk.Location = pt_start;
             rect_chunk.Width = rect.Width;
             rect_chunk.Height = 4;
@@ -1291,8 +1284,8 @@ namespace editorwpf
                 {
                     // As with the left edge, the bottom edge stays fixed when the height is
                     // clamped to 50.
-                    hittest_node_.set_display_y(hittest_node_.display_y() + hittest_node_.display_h() - (int)50);
-                    hittest_node_.set_display_h((int)50);
+                    hittest_node_.set_display_y(hittest_node_.display_y() + hittest_node_.display_h() - 50);
+                    hittest_node_.set_display_h(50);
                 }
             }
 
@@ -1306,7 +1299,7 @@ namespace editorwpf
                 }
                 else
                 {
-                    hittest_node_.set_display_h((int)50);
+                    hittest_node_.set_display_h(50);
                 }
             }
         }
@@ -1399,7 +1392,7 @@ namespace editorwpf
              color.R = components[0];
              color.G = components[1];
              color.B = components[2];
-             color.A = (byte)255;
+             color.A = 255;
          }
 
         // layout metrics

@@ -216,7 +216,7 @@ namespace editorwpf
             {
                 // t runs from 0 to (width-1)/width, so the last column never quite reaches
                 // max_color_; width 4 gives t = 0, 0.25, 0.5, 0.75.
-                float t = (float)(col) * dx_;
+                float t = col * dx_;
                 Color32f clr = calc_color(min_color_, max_color_, t);
 
                 // To BGRA (4 bytes)

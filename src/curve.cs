@@ -78,7 +78,7 @@ namespace editorwpf
                 switch (item_type_) {
                     case e_item_type.ITEMTYPE_LINE: return 2;
                     case e_item_type.ITEMTYPE_BEZIER: return 4;
-                    default: return (uint)(MAX_CONTROL_POINT_COUNT - 2);
+                    default: return MAX_CONTROL_POINT_COUNT - 2;
                 }
             }
 
@@ -209,7 +209,7 @@ namespace editorwpf
 
             // The native type is cast without a check, so an unknown value becomes an unnamed enum
             // value. point_count treats that value like a spline.
-            item.set_type((Item.e_item_type)(int)type);
+            item.set_type((Item.e_item_type)type);
             return item;
         }
 
@@ -217,7 +217,7 @@ namespace editorwpf
         {
             check_ptr();
             // Sends all five points whatever the type. The engine receives unused points as well.
-            uint item_type = (uint)(int)item.type();
+            uint item_type = (uint)item.type();
             float[] points = new float[MAX_CONTROL_POINT_COUNT * 2];
 
             for (uint i = 0; i < MAX_CONTROL_POINT_COUNT; ++i) {

@@ -103,7 +103,7 @@ namespace editorwpf
                 entries_this_page_ = (uint)(rest > 0 ? rest : (int)entries_per_page_);
             }
             else {
-                entries_this_page_ = (uint)entries_per_page_;
+                entries_this_page_ = entries_per_page_;
             }
 
             // The markers appear only when paging is possible in that direction.
@@ -133,7 +133,7 @@ namespace editorwpf
         internal void down() {
             bool done = false;
             if (have_next_entry_) {
-                if (sel_index_ == -1) { // go from NEXT
+                if (sel_index_ == NEXT_IDX) { // go from NEXT
                     if (have_prev_entry_) {
                         sel_index_ = PREV_IDX;
                     }
@@ -151,7 +151,7 @@ namespace editorwpf
             // Also reached when NEXT exists but no wrap was taken, so the last row still goes to
             // PREV when there is no NEXT.
             if (!done && have_prev_entry_) {
-                if (sel_index_ == -2) { // go from PREV
+                if (sel_index_ == PREV_IDX) { // go from PREV
                     sel_index_ = 0;
                     done = true;
                 }
@@ -176,7 +176,7 @@ namespace editorwpf
         internal void up() {
             bool done = false;
             if (have_prev_entry_) {
-                if (sel_index_ == -2) { // go from PREV
+                if (sel_index_ == PREV_IDX) { // go from PREV
                     if (have_next_entry_) {
                         sel_index_ = NEXT_IDX;
                     }
@@ -192,7 +192,7 @@ namespace editorwpf
             }
 
             if (!done && have_next_entry_) {
-                if (sel_index_ == -1) { // go from NEXT
+                if (sel_index_ == NEXT_IDX) { // go from NEXT
                     sel_index_ = (int)entries_this_page_ - 1;
                     done = true;
                 }

@@ -634,11 +634,10 @@ namespace editorwpf
                 return new List<Node>();
             }
             IntPtr[] nodes = new IntPtr[count];
-            project_active_graph_nodes(project_, nodes, (uint)count, node_type);
+            project_active_graph_nodes(project_, nodes, count, node_type);
 
             List<Node> res = new List<Node>();
-            // The cast to long avoids comparing a signed int with the unsigned count.
-            for (int i = 0; i < (long)count; ++i)
+            for (int i = 0; i < count; ++i)
             {
                 // Each Node wraps a pointer owned by the active graph; the list goes stale if
                 // nodes are removed or the graph changes.

@@ -112,10 +112,9 @@ namespace editorwpf.controllers
             var text = new System.Text.StringBuilder(256);
             // Description is capped at the builder's 256-char capacity.
             Node.node_all_categories_description(text, text.Capacity, (int)(is_gen ? Builder.EnumGeneratorOperator.BUILDER_GENERATOR : Builder.EnumGeneratorOperator.BUILDER_OPERATOR),
-                (uint)category_id);
-            var str = text.ToString();
+                category_id);
 
-            return str;
+            return text.ToString();
         }
 
         public void fill()
